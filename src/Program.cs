@@ -29,7 +29,16 @@ namespace DDCF
 
         static void Main(string[] args)
         {
-            testVacancyRate();
+            // testStandardCase writes Shift_JIS.
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+            if (args.Length == 0)
+                testVacancyRate();
+            else if (args[0] == "24hour")
+                test24HourRate();
+            else if (args[0] == "standard")
+                testStandardCase(args[1]);
+            else if (args[0] == "ddcf")
+                PerformDDCF();
             return;
         }
 
