@@ -592,7 +592,7 @@ namespace Popolo.HVAC.SubSystem
         /// <summary>Meets a load [kW] up to the capacity; returns the load met [kW]</summary>
         internal double Update(bool isHeating, double load)
         {
-            load = this.chiller.Update(isHeating, Math.Max(0, load));
+            load = this.chiller.Update(isHeating, load);
             bool isRunning = 0 < load;
             this.ChilledWaterPump.SetFlowRate(isRunning && !isHeating ? this.ChilledWaterPump.DesignFlowRate : 0);
             this.HotWaterPump.SetFlowRate(isRunning && isHeating ? this.HotWaterPump.DesignFlowRate : 0);
