@@ -27,8 +27,9 @@ namespace DDCF
         private static readonly double[] ROOM_AREA = { 595, 504, 300 };
         /// <summary>Floor areas of the perimeter zones of the north and the south office [m2]</summary>
         private static readonly double[] PERIMETER_AREA = { 175, 150 };
-        /// <summary>Heat-loss coefficient [W/K] and solar aperture [m2] of the north and the south perimeter</summary>
+        /// <summary>Heat-loss coefficients of the north and the south perimeter zone [W/K]</summary>
         private static readonly double[] HEAT_LOSS_COEFFICIENT = { 210, 180 };
+        /// <summary>Solar apertures of the north and the south perimeter zone [m2]</summary>
         private static readonly double[] SOLAR_APERTURE = { 5, 15 };
         /// <summary>Supply air and outdoor air per floor area [m3/(m2 h)]</summary>
         private const double SUPPLY_AIR_RATE = 10, OUTDOOR_AIR_RATE = 3;
