@@ -68,9 +68,10 @@ namespace DDCF
             // zero denominator.
             if (this.lastValue != 0)
             {
-                // The trend is updated from the log ratio of the last step before the new draw.
-                // Smoothing 1 keeps only that ratio, and 0 leaves the trend unchanged.
-                this.Trend = Smoothing * Math.Log(this.currentValue / this.lastValue) + (1 - Smoothing) * Trend;
+                // The trend is updated from the log ratio of the last step, scaled from one twelfth
+                // to a whole loop, before the new draw. Smoothing 1 keeps only that ratio, and 0
+                // leaves the trend unchanged.
+                this.Trend = Smoothing * Math.Log(this.currentValue / this.lastValue) * 12.0 + (1 - Smoothing) * Trend;
             }
             double nrnd;
             // The polar method yields two normals per call, so the second one is cached and used

@@ -71,7 +71,6 @@ namespace DDCF
             for (int i = 0; i < seeds.Length; i++)
                 seeds[i] = mt.Next();
 
-            int cNum = 0;
             Parallel.For(0, schMonth.Length, schIndex =>
             {
                 Parallel.For(0, devMonth.Length, devIndex =>
@@ -80,6 +79,8 @@ namespace DDCF
                     {
                         Console.WriteLine("Case:" + schIndex + "-" + devIndex + "-" + temIndex);
 
+                        // Each case takes its own seed, whichever thread runs it.
+                        int cNum = (schIndex * devMonth.Length + devIndex) * temProv.Length + temIndex;
                         TenantProcess TP = new TenantProcess(seeds[cNum]);
 
                         lock(schMonth)

@@ -30,6 +30,8 @@ namespace DDCF
 
 
         private DateTime cTime;
+        /// <summary>日スケジュールを更新した日付</summary>
+        private DateTime scheduleDate;
         private double scLoad;
         private double srLoad;
         private double lLoad;
@@ -64,10 +66,9 @@ namespace DDCF
         }
         public void UpdateDailySchedule(DateTime dTime)
         {
-            // The tenant schedule is refreshed only on the first call of a new calendar day. Equal
-            // day numbers in different months are treated as the same day.
-            if (dTime.Day != this.cTime.Day && Tenant != null) this.Tenant.UpdateDailySchedule(dTime);
-            this.cTime = dTime;
+            // The tenant schedule is refreshed only on the first call of a new date.
+            if (dTime.Date != this.scheduleDate && Tenant != null) this.Tenant.UpdateDailySchedule(dTime);
+            this.scheduleDate = dTime.Date;
         }
 
         public void UpdateCO2State(double oaFlowRate)
@@ -82,13 +83,13 @@ namespace DDCF
             // The room volume assumes a 2.7 m ceiling height.
             var vol = Tenant.FloorArea * 2.7;
             //外気量が指定されていない場合の既定値
-            if (oaFlowRate == 0) oaFlowRate = vol * 0.05 * 3600;
-            // This is the exponent of the air-change decay over one step. With a 100 m2 floor, vol
-            // is 270 m3, and the default flow gives 270*0.05*3600 = 48600, so ex = -648000.
+            if (oaFlowRate == 0) oaFlowRate = vol * 0.05 / 3600;
+            // This is the exponent of the air-change decay over one step. The default flow gives
+            // 0.05 air changes an hour, so ex = -0.05.
             var ex = -oaFlowRate / vol * 3600; //外気量は[m3/sec]入力
             double co2Gen = 0.2 * Tenant.StayWorkerNumber / 3600;
             //同時滞在人数を室内人数として扱っているため、二酸化炭素濃度推定の誤差になる可能性がある.
-            CO2Level = OA_CO2LEVEL + (CO2Level - OA_CO2LEVEL) * Math.Exp(ex) + co2Gen / oaFlowRate * (1 - Math.Exp(ex));
+            CO2Level = OA_CO2LEVEL + (CO2Level - OA_CO2LEVEL) * Math.Exp(ex) + co2Gen / oaFlowRate * 1e6 * (1 - Math.Exp(ex)); //体積比を[ppm]に換算
             //外気量設定値は0～1の範囲に制限する
             OAVolumeSetpoint = Math.Min(1, Math.Max(0, (vol * (1000 - CO2Level) - co2Gen * 3600) / -2.16e6));
         }
@@ -107,7 +108,7 @@ namespace DDCF
             {
                 // The daily schedule is rolled over here as well, so a day change is caught even
                 // if UpdateDailySchedule is never called.
-                if (zone.MultiRoom.CurrentDateTime.Day != this.cTime.Day) Tenant.UpdateDailySchedule(zone.MultiRoom.CurrentDateTime);
+                UpdateDailySchedule(zone.MultiRoom.CurrentDateTime);
                 this.cTime = zone.MultiRoom.CurrentDateTime;
                 Tenant.UpdateStatus(this.cTime);
                 // Winter covers December through March and summer covers June through September;

@@ -109,8 +109,6 @@ namespace DDCF
                     }
                     currentMonth++;
                 }
-
-                tenant++;
             }
 
             // 次 以 降 の 契 約

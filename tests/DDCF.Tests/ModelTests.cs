@@ -62,6 +62,12 @@ namespace DDCF.Tests
             LogarithmicDiscreteTimeDiffustionModel m = new LogarithmicDiscreteTimeDiffustionModel(1, 0.12, 0, 0, 2);
             for (int n = 1; n <= 24; n++)
                 Assert.Equal(2 * Math.Exp(0.12 * n / 12), m.NextValue(), 10);
+
+            // With smoothing, the first step halves the trend, and the trend then holds the growth it makes.
+            LogarithmicDiscreteTimeDiffustionModel s = new LogarithmicDiscreteTimeDiffustionModel(1, 0.12, 0, 0.5, 2);
+            double first = s.NextValue();
+            for (int n = 2; n <= 24; n++)
+                Assert.Equal(first * Math.Exp(0.06 * (n - 1) / 12), s.NextValue(), 10);
         }
     }
 
@@ -85,7 +91,8 @@ namespace DDCF.Tests
         public void GainsPerAreaFollowTheSeason(int month, double perWorker, double waterPerWorker)
         {
             TenantLoad load = new TenantLoad(new OfficeTenant(OfficeTenant.CategoryOfIndustry.REAL_ESTATE, 600, OfficeWorker.DaysOfWeek.ALLWEEK, new MersenneTwister(1)));
-            double[] gains = step(load, new DateTime(2001, month, 10, 11, 0, 0));
+            // The first day of the run has its schedule as well.
+            double[] gains = step(load, new DateTime(2001, month, 1, 11, 0, 0));
             double n = load.Tenant.StayWorkerNumber;
             Assert.True(0 < n);
             Assert.Equal((perWorker * 0.4 * n / 600 + 12 * 0.4) * 150, gains[0], 6);
@@ -97,8 +104,29 @@ namespace DDCF.Tests
         public void LightingOnlyWhileSomeoneIsIn()
         {
             TenantLoad load = new TenantLoad(new OfficeTenant(OfficeTenant.CategoryOfIndustry.REAL_ESTATE, 600, OfficeWorker.DaysOfWeek.ALLWEEK, new MersenneTwister(1)));
-            Assert.Equal(new double[] { 0, 0, 0 }, step(load, new DateTime(2001, 1, 10, 3, 0, 0)));
+            Assert.True(0 < step(load, new DateTime(2001, 1, 10, 11, 0, 0))[0]);
+            // A schedule drawn before the step does not hold back the step's own loads.
+            DateTime night = new DateTime(2001, 1, 11, 3, 0, 0);
+            load.UpdateDailySchedule(night);
+            Assert.Equal(new double[] { 0, 0, 0 }, step(load, night));
             Assert.Equal(0u, load.Tenant.StayWorkerNumber);
+        }
+
+        [Fact]
+        public void CO2SettlesWithTheOutdoorAirAndDecaysWithTheDefaultFlow()
+        {
+            TenantLoad load = new TenantLoad(new OfficeTenant(OfficeTenant.CategoryOfIndustry.REAL_ESTATE, 600, OfficeWorker.DaysOfWeek.ALLWEEK, new MersenneTwister(1)));
+            step(load, new DateTime(2001, 1, 10, 11, 0, 0));
+            for (int i = 0; i < 30; i++)
+                load.UpdateCO2State(0.5);
+            double occupied = load.CO2Level;
+            // Steady state: 400 ppm plus the generated CO2 [m3/s] over the outdoor air [m3/s].
+            Assert.Equal(400 + 1e6 * 0.2 * load.Tenant.StayWorkerNumber / 3600 / 0.5, occupied, 6);
+
+            // With nobody in and no flow given, 0.05 air changes an hour carry it toward 400 ppm.
+            step(load, new DateTime(2001, 1, 11, 3, 0, 0));
+            load.UpdateCO2State(0);
+            Assert.Equal(400 + (occupied - 400) * Math.Exp(-0.05), load.CO2Level, 6);
         }
 
         [Fact]
