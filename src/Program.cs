@@ -606,10 +606,10 @@ namespace DDCF
             double[] tenantNumSum = new double[(int)YEARS * 12];
 
             //月別の電力・ガス・水道・下水量
-            double[] cLoad = new double[(int)YEARS * 12];
-            double[] chMachinePower = new double[(int)YEARS * 12];
-            double[] chPumpPower = new double[(int)YEARS * 12];
-            double[] hwPumpPower = new double[(int)YEARS * 12];
+            double[] electricity = new double[(int)YEARS * 12];
+            double[] gas = new double[(int)YEARS * 12];
+            double[] water = new double[(int)YEARS * 12];
+            double[] sewage = new double[(int)YEARS * 12];
 
             //PV発電
             double[] pvPower = new double[(int)YEARS * 12];
@@ -628,17 +628,13 @@ namespace DDCF
                     //運転終了
                     if (YEARS == dCount)
                     {
-                        // The file names do not match the array names. Gas comes from
-                        // chMachinePower, water from chPumpPower and sewage from hwPumpPower.
-                        // These arrays hold the gasSum, watSum and swgSum totals from
-                        // integrateEnergy.
                         outputResult("DDCF_Tenant.csv", caseNumber, tenantNumSum);
                         outputResult("DDCF_Occupant.csv", caseNumber, staffSum);
                         outputResult("DDCF_PV.csv", caseNumber, pvPower);
-                        outputResult("DDCF_Elec.csv", caseNumber, cLoad);
-                        outputResult("DDCF_Gas.csv", caseNumber, chMachinePower);
-                        outputResult("DDCF_Water.csv", caseNumber, chPumpPower);
-                        outputResult("DDCF_Sewage.csv", caseNumber, hwPumpPower);
+                        outputResult("DDCF_Elec.csv", caseNumber, electricity);
+                        outputResult("DDCF_Gas.csv", caseNumber, gas);
+                        outputResult("DDCF_Water.csv", caseNumber, water);
+                        outputResult("DDCF_Sewage.csv", caseNumber, sewage);
                         return;
                     }
 
@@ -727,10 +723,10 @@ namespace DDCF
                     // The returned hourly rates are summed hour by hour into the current month's
                     // slot.
                     integrateEnergy(hSys, ahuSystem, ahSys, arSys, out elcSum, out gasSum, out watSum, out swgSum);
-                    cLoad[mCount] += elcSum;
-                    chMachinePower[mCount] += gasSum;
-                    chPumpPower[mCount] += watSum;
-                    hwPumpPower[mCount] += swgSum;
+                    electricity[mCount] += elcSum;
+                    gas[mCount] += gasSum;
+                    water[mCount] += watSum;
+                    sewage[mCount] += swgSum;
                 }
 
                 // Flush water is computed once a day at hour 0, after the daily schedule update.
@@ -745,8 +741,8 @@ namespace DDCF
                             tenantLoads[j].UpdateDailySchedule(DTime);
                             flushSum += tenantLoads[j].CalculateFlushWater();
                         }
-                        chPumpPower[mCount] += flushSum;
-                        hwPumpPower[mCount] += flushSum;
+                        water[mCount] += flushSum;
+                        sewage[mCount] += flushSum;
                     }
                 }
 
